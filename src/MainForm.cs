@@ -9,6 +9,7 @@ namespace QQ2008RevivalClient {
     readonly UserInfo user;
     ContactList contactList;
     TextBox searchBox;
+    ProfileCard profileCard;
 
     public MainForm(UserInfo info):base("QQ2008", new Size(260,560)){
       user=info;
@@ -20,6 +21,11 @@ namespace QQ2008RevivalClient {
       // with the server's.
       contactList=new ContactList(user){Location=new Point(4,112),Size=new Size(Width-8,Height-154)};
       Controls.Add(contactList);
+      searchBox.TextChanged+=delegate{contactList.Filter=searchBox.Text.Trim();contactList.Reload();};
+      contactList.DeleteContact+=DeleteContact;
+      profileCard=new ProfileCard{Owner=this};
+      contactList.ProfileCardRequested+=profileCard.ShowFor;
+      contactList.ProfileCardPointerLeft+=profileCard.Hide;
       QButton find=new QButton{Text="查找",Location=new Point(6,Height-36),Size=new Size(70,26)};
       find.Click+=delegate{FindContact();};
       Controls.Add(find);
@@ -31,6 +37,12 @@ namespace QQ2008RevivalClient {
       if(contacts==null||IsDisposed)return;
       contactList.ReplaceContacts(contacts);
       ContactCache.Save(user.Id,contactList.Snapshot());
+    }
+
+    async void DeleteContact(string id){
+      bool deleted=await Task.Run(()=>ServerApi.DeleteContact(user.Id,id));
+      if(!deleted){MessageBox.Show(this,"删除失败："+ServerApi.LastError,"QQ2008复刻版");return;}
+      RefreshContacts();
     }
 
     void FindContact(){

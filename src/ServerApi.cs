@@ -55,6 +55,10 @@ namespace QQ2008RevivalClient {
       return Request(false, "ADD", ownerId, peerId, group) != null;
     }
 
+    public static bool DeleteContact(string ownerId, string peerId) {
+      return Request(false, "DELETE", ownerId, peerId) != null;
+    }
+
     /// <summary>
     /// The image cached under the data folder for a "remote:" avatar name, or null when there is
     /// none.
