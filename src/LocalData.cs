@@ -134,4 +134,64 @@ namespace QQ2008RevivalClient {
       }
     }
   }
+
+  /// <summary>
+  /// The messages of one account, in its chat.db. A message is stored before it is sent, and
+  /// marked sent or failed when the server has answered.
+  /// </summary>
+  static class ChatStore {
+    public const int Pending = 0, Sent = 1, Failed = 2;
+    const string Columns = "id, server_id, sequence, ticks, sender, recipient, kind, text, state";
+
+    public static void Add(string ownerId, ChatMessage message) {
+      using (NativeSqlite db = LocalData.OpenChatDatabase(ownerId)) {
+        db.Execute("INSERT INTO messages (server_id, sequence, ticks, sender, recipient, kind, text, state) VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8)",
+          message.ServerId, message.Sequence, message.Ticks, message.From, message.To, message.Kind, message.Text, message.State);
+        using (NativeSqliteStatement s = db.Prepare("SELECT last_insert_rowid()")) {
+          s.Read();
+          message.Id = s.Text(0);
+        }
+      }
+    }
+
+    public static void MarkSent(string ownerId, ChatMessage message) {
+      message.State = Sent;
+      using (NativeSqlite db = LocalData.OpenChatDatabase(ownerId))
+        db.Execute("UPDATE messages SET server_id = ?1, sequence = ?2, state = ?3 WHERE id = ?4", message.ServerId, message.Sequence, Sent, message.Id);
+    }
+
+    public static void MarkFailed(string ownerId, ChatMessage message) {
+      message.State = Failed;
+      using (NativeSqlite db = LocalData.OpenChatDatabase(ownerId))
+        db.Execute("UPDATE messages SET state = ?1 WHERE id = ?2", Failed, message.Id);
+    }
+
+    /// <summary>
+    /// Every message to or from one peer, oldest first.
+    /// </summary>
+    public static List<ChatMessage> History(string ownerId, string peerId) {
+      var messages = new List<ChatMessage>();
+      using (NativeSqlite db = LocalData.OpenChatDatabase(ownerId))
+      using (NativeSqliteStatement s = db.Prepare("SELECT " + Columns + " FROM messages WHERE sender = ?1 OR recipient = ?1 ORDER BY id", peerId)) {
+        while (s.Read()) {
+          messages.Add(new ChatMessage {
+            Id = s.Text(0), ServerId = s.Text(1), Sequence = s.Int64(2), Ticks = s.Int64(3), From = s.Text(4), To = s.Text(5),
+            Kind = s.Text(6), Text = s.Text(7), State = (int)s.Int64(8)
+          });
+        }
+      }
+      return messages;
+    }
+
+    /// <summary>
+    /// The highest sequence of the messages received so far, or 0; the next pull asks for the
+    /// messages after it.
+    /// </summary>
+    public static long LastReceivedSequence(string ownerId) {
+      using (NativeSqlite db = LocalData.OpenChatDatabase(ownerId))
+      using (NativeSqliteStatement s = db.Prepare("SELECT MAX(sequence) FROM messages WHERE recipient = ?1", ownerId)) {
+        return s.Read() ? s.Int64(0) : 0;
+      }
+    }
+  }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Threading.Tasks;
@@ -10,6 +11,9 @@ namespace QQ2008RevivalClient {
     ContactList contactList;
     TextBox searchBox;
     ProfileCard profileCard;
+    readonly Dictionary<string,ChatForm> chats=new Dictionary<string,ChatForm>();
+    readonly Timer pollTimer=new Timer{Interval=2000};
+    bool polling;
 
     public MainForm(UserInfo info):base("QQ2008", new Size(260,560)){
       user=info;
@@ -23,6 +27,7 @@ namespace QQ2008RevivalClient {
       Controls.Add(contactList);
       searchBox.TextChanged+=delegate{contactList.Filter=searchBox.Text.Trim();contactList.Reload();};
       contactList.DeleteContact+=DeleteContact;
+      contactList.OpenContact+=id=>OpenChat(contactList.FindUser(id));
       profileCard=new ProfileCard{Owner=this};
       contactList.ProfileCardRequested+=profileCard.ShowFor;
       contactList.ProfileCardPointerLeft+=profileCard.Hide;
@@ -30,6 +35,47 @@ namespace QQ2008RevivalClient {
       find.Click+=delegate{FindContact();};
       Controls.Add(find);
       RefreshContacts();
+      pollTimer.Tick+=delegate{PollMessages();};
+      pollTimer.Start();
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e){
+      pollTimer.Stop();
+      base.OnFormClosed(e);
+    }
+
+    /// <summary>
+    /// One chat window per peer; asking again brings the open one forward.
+    /// </summary>
+    ChatForm OpenChat(UserInfo peer){
+      ChatForm chat;
+      if(chats.TryGetValue(peer.Id,out chat)){WindowForeground.ActivateOnce(chat);return chat;}
+      chat=new ChatForm(user,peer);
+      chats[peer.Id]=chat;
+      chat.FormClosed+=delegate{chats.Remove(peer.Id);};
+      chat.Show();
+      return chat;
+    }
+
+    /// <summary>
+    /// Pulls the messages after the highest sequence received and stores each. An open chat shows
+    /// it and is raised without taking the focus; a closed one opens with it in its history.
+    /// </summary>
+    async void PollMessages(){
+      if(polling)return;
+      polling=true;
+      try{
+        var messages=await Task.Run(()=>ServerApi.PullMessages(user.Id,ChatStore.LastReceivedSequence(user.Id)));
+        if(messages==null||IsDisposed)return;
+        foreach(ChatMessage message in messages){
+          ChatStore.Add(user.Id,message);
+          ChatForm chat;
+          if(chats.TryGetValue(message.From,out chat)){chat.Receive(message);WindowForeground.RaiseOnceWithoutActivation(chat);continue;}
+          string from=message.From;
+          UserInfo peer=contactList.FindUser(from)??await Task.Run(()=>ServerApi.GetUser(from));
+          if(peer!=null)OpenChat(peer);
+        }
+      }finally{polling=false;}
     }
 
     async void RefreshContacts(){

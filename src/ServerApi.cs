@@ -60,6 +60,27 @@ namespace QQ2008RevivalClient {
     }
 
     /// <summary>
+    /// Sends a stored message; on success it carries the server's id and sequence.
+    /// </summary>
+    public static bool SendMessage(ChatMessage message) {
+      List<string[]> answer = Request(false, "SEND", message.From, message.To, message.Kind, message.Text);
+      if (answer == null) return false;
+      message.ServerId = answer[0][0];
+      message.Sequence = long.Parse(answer[0][1]);
+      return true;
+    }
+
+    /// <summary>
+    /// The messages to ownerId with a sequence above after, oldest first.
+    /// </summary>
+    public static List<ChatMessage> PullMessages(string ownerId, long after) {
+      List<string[]> answer = Request(true, "PULL", ownerId, after.ToString());
+      return answer == null ? null : answer.Skip(1).Select(r => new ChatMessage {
+        ServerId = r[0], Sequence = long.Parse(r[1]), Ticks = long.Parse(r[2]), From = r[3], To = r[4], Kind = r[5], Text = r[6], State = ChatStore.Sent
+      }).ToList();
+    }
+
+    /// <summary>
     /// The image cached under the data folder for a "remote:" avatar name, or null when there is
     /// none.
     /// </summary>

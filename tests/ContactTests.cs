@@ -26,13 +26,15 @@ namespace QQ2008RevivalClient.Tests {
         ContactList list = TestServer.Find<ContactList>(main);
         Assert.Equal(new[] { "20002:甲:我的好友:3", "20003:乙:我的好友:3" },
           list.Snapshot().Select(c => c.User.Id + ":" + c.User.Nickname + ":" + c.Group + ":" + c.User.ActiveDays));
-        // Row bounds are laid out while painting; the first header sits at the top.
-        list.DrawToBitmap(new Bitmap(list.Width, list.Height), list.ClientRectangle);
         MethodInfo mouseDown = typeof(ContactList).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
-        mouseDown.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 40, 10, 0) });
+        Action clickFirstHeader = () => {
+          // Row bounds are laid out while painting; the first header sits at the top.
+          list.DrawToBitmap(new Bitmap(list.Width, list.Height), list.ClientRectangle);
+          mouseDown.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 40, 10, 0) });
+        };
+        clickFirstHeader();
         Assert.Equal(4, VisibleRows(list));
-        list.DrawToBitmap(new Bitmap(list.Width, list.Height), list.ClientRectangle);
-        mouseDown.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 40, 10, 0) });
+        clickFirstHeader();
         Assert.Equal(6, VisibleRows(list));
       }
     }
