@@ -109,7 +109,7 @@ namespace QQ2008RevivalClient
                     using(Pen p=new Pen(Color.FromArgb(162,214,232)))
                         e.Graphics.DrawLine(p,0,y+24,Width,y+24);
                     DrawGroupArrow(e.Graphics,7,y+5,collapsedGroups.Contains(r.GroupName));
-                    TextRenderer.DrawText(e.Graphics,r.GroupName+" ("+count+"/0)",new Font("宋体",9),new Rectangle(32,y+4,Width-35,18),Color.FromArgb(29,73,94),TextFormatFlags.VerticalCenter);
+                    TextRenderer.DrawText(e.Graphics,r.GroupName+" ("+count+"/0)",Font,new Rectangle(32,y+4,Width-35,18),Color.FromArgb(29,73,94),TextFormatFlags.VerticalCenter);
                     y+=25;
                 }
                 else
