@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -125,8 +126,8 @@ namespace QQ2008RevivalClient {
 
   static class UiAssetCache {
     private static readonly object Sync = new object();
-    private static readonly System.Collections.Generic.Dictionary<string, Image> Images =
-      new System.Collections.Generic.Dictionary<string, Image>(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, Image> Images =
+      new Dictionary<string, Image>(StringComparer.OrdinalIgnoreCase);
 
     public static Image Image(string asset) {
       lock (Sync) {
@@ -198,7 +199,7 @@ namespace QQ2008RevivalClient {
       using (Image source = Assets.Img(asset))
       using (Bitmap bitmap = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
       using (Graphics graphics = Graphics.FromImage(bitmap)) {
-        graphics.Clear(System.Drawing.Color.Transparent);
+        graphics.Clear(Color.Transparent);
         graphics.InterpolationMode =
           System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
         graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
@@ -225,7 +226,7 @@ namespace QQ2008RevivalClient {
       // The flood fill starts from every border pixel and spreads to four neighbours. Corner
       // pixels are queued twice, and the visited array makes the repeats harmless.
       bool[,] visited = new bool[bitmap.Width, bitmap.Height];
-      var pending = new System.Collections.Generic.Queue<Point>();
+      var pending = new Queue<Point>();
       for (int x = 0; x < bitmap.Width; ++x) {
         pending.Enqueue(new Point(x, 0));
         pending.Enqueue(new Point(x, bitmap.Height - 1));
@@ -241,14 +242,14 @@ namespace QQ2008RevivalClient {
           continue;
         }
         visited[p.X, p.Y] = true;
-        System.Drawing.Color color = bitmap.GetPixel(p.X, p.Y);
+        Color color = bitmap.GetPixel(p.X, p.Y);
         // A pixel is cleared only if it is opaque or partly opaque and every channel is 245 or
         // higher. For example, (250,250,250) is cleared, while (250,244,250) stops the fill.
         // Already transparent pixels also stop it, so white regions enclosed by the artwork are
         // kept.
         if (color.A == 0 || color.R < 245 || color.G < 245 || color.B < 245)
           continue;
-        bitmap.SetPixel(p.X, p.Y, System.Drawing.Color.Transparent);
+        bitmap.SetPixel(p.X, p.Y, Color.Transparent);
         pending.Enqueue(new Point(p.X + 1, p.Y));
         pending.Enqueue(new Point(p.X - 1, p.Y));
         pending.Enqueue(new Point(p.X, p.Y + 1));
