@@ -310,7 +310,7 @@ namespace QQ2008RevivalClient {
       // floating-point boundary drift around exact and nearby thresholds.
       int level = Math.Max(0, (int)Math.Floor((Math.Sqrt(16.0 + 4.0 * days) - 4.0) / 2.0));
       while ((level + 1) * (level + 5L) <= days) ++level;
-      while (level > 0 && (long)level * (level + 4L) > days) --level;
+      while (level > 0 && level * (level + 4L) > days) --level;
       // Example: 12 days gives sqrt(64) = 8, then (8 - 4) / 2 = 2, which is level 2 because 2 * 6
       // = 12. 11 days floors to 1, because level 2 would need 12.
       return Math.Min(MaxLevel, level);
