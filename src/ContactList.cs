@@ -43,7 +43,7 @@ namespace QQ2008RevivalClient
                 profileHoverTimer.Stop();
                 // The tick runs 300 ms after hovering starts. It checks the cursor again because
                 // it may have left the avatar without a mouse move reaching this control.
-                if(profileHoverRow==null||profileHoverRow.Group) return;
+                if(profileHoverRow==null||profileHoverRow.IsGroup) return;
                 Rectangle avatarBounds=GetAvatarBounds(profileHoverRow);
                 Point clientPoint=PointToClient(Cursor.Position);
                 if(!avatarBounds.Contains(clientPoint)) return;
@@ -62,14 +62,14 @@ namespace QQ2008RevivalClient
             rows.Clear();
             foreach(string group in Groups)
             {
-                rows.Add(new Row{Group=true,GroupName=group});
+                rows.Add(new Row{IsGroup=true,GroupName=group});
                 if(!collapsedGroups.Contains(group))
                 {
                     // A nickname matches case-insensitively. An id matches on the default string
                     // IndexOf. An empty Filter shows every contact of an expanded group.
                     foreach(var contact in contacts.Where(c=>c.Group==group))
                         if(Filter.Length==0||contact.User.Nickname.IndexOf(Filter,StringComparison.OrdinalIgnoreCase)>=0||contact.User.Id.IndexOf(Filter)>=0)
-                            rows.Add(new Row{Group=false,GroupName=group,Contact=contact});
+                            rows.Add(new Row{IsGroup=false,GroupName=group,Contact=contact});
                 }
             }
             Invalidate();
@@ -96,7 +96,7 @@ namespace QQ2008RevivalClient
             int y=2;
             foreach(Row r in rows)
             {
-                if(r.Group)
+                if(r.IsGroup)
                 {
                     // The header counts every contact in the group, not the visible rows. The
                     // number stays the same when the group is collapsed or filtered.
@@ -151,7 +151,7 @@ namespace QQ2008RevivalClient
         {
             Row hover=null;
             foreach(Row item in rows)
-                if(!item.Group && GetAvatarBounds(item).Contains(e.Location))
+                if(!item.IsGroup && GetAvatarBounds(item).Contains(e.Location))
                 {
                     hover=item;
                     break;
@@ -192,7 +192,7 @@ namespace QQ2008RevivalClient
             // one that was clicked.
             foreach(Row r in rows) if(r.Bounds.Contains(e.Location))
             {
-                if(r.Group)
+                if(r.IsGroup)
                 {
                     // Only a left click toggles a group. Any other button on a header is used up
                     // without reaching base.
@@ -222,7 +222,7 @@ namespace QQ2008RevivalClient
             // The chat opens only when OpenContact has a subscriber. Otherwise the click falls
             // through to base.
             if(e.Button==MouseButtons.Left)
-                foreach(Row r in rows) if(!r.Group && r.Bounds.Contains(e.Location) && OpenContact!=null)
+                foreach(Row r in rows) if(!r.IsGroup && r.Bounds.Contains(e.Location) && OpenContact!=null)
                 {
                     selectedContactId=r.Contact.User.Id;
                     OpenContact(r.Contact.User.Id);
@@ -258,7 +258,7 @@ namespace QQ2008RevivalClient
             }
             base.Dispose(disposing);
         }
-        sealed class Row {public bool Group; public string GroupName; public ContactInfo Contact; public Rectangle Bounds;}
+        sealed class Row {public bool IsGroup; public string GroupName; public ContactInfo Contact; public Rectangle Bounds;}
     }
     internal sealed class FindForm : ClassicForm
     {
