@@ -275,7 +275,8 @@ namespace QQ2008RevivalClient
             QButton add=new QButton{Text="添加",Location=new Point(112,132),Size=new Size(70,24)};add.Click+=delegate{Add();};this.Controls.Add(add);
             QButton cancel=new QButton{Blue=true,Text="取消",Location=new Point(190,132),Size=new Size(70,24)};cancel.Click+=delegate{DialogResult=DialogResult.Cancel;};this.Controls.Add(cancel);
         }
-        void AddLabel(string text,int x,int y){Label l=new Label{Text=text,BackColor=Color.Transparent,Location=new Point(x,y),Size=new Size(62,18)};this.Controls.Add(l);}        async void Add()
+        void AddLabel(string text,int x,int y){this.Controls.Add(new Label{Text=text,BackColor=Color.Transparent,Location=new Point(x,y),Size=new Size(62,18)});}
+        async void Add()
         {
             string id=idBox.Text.Trim();
             // The lookup runs off the UI thread. The await brings the code back to the form's
