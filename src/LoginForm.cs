@@ -115,7 +115,7 @@ namespace QQ2008RevivalClient {
       string account = this.accountBox.SelectedItem as string;
       // The lookup ignores case, so an account stored with different casing still finds its
       // password. No match clears the password box.
-      RememberedLogin login = this.rememberedLogins.FirstOrDefault((RememberedLogin value) => string.Equals(value.Account, account, StringComparison.OrdinalIgnoreCase));
+      RememberedLogin login = this.rememberedLogins.FirstOrDefault(value => string.Equals(value.Account, account, StringComparison.OrdinalIgnoreCase));
       this.passwordBox.Text = login == null ? "" : login.Password ?? "";
       this.passwordBox.Focus();
       this.passwordBox.SelectAll();
